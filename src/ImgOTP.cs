@@ -30,9 +30,8 @@ namespace TCrypt
             byte[] b = new byte[i + 4];
             Array.Copy(length, 0, b, 0, 4);
             Array.Copy(data, 0, b, 4, data.Length);
-            Bitmap outImg = WriteBytesToImg(bmp, b);
-            outImg.Save(output_img_file, System.Drawing.Imaging.ImageFormat.Png);
-            outImg.Dispose();
+            using (Bitmap outImg = WriteBytesToImg(bmp, b))
+                outImg.Save(output_img_file, System.Drawing.Imaging.ImageFormat.Png);
 
         }
 
@@ -71,6 +70,11 @@ namespace TCrypt
             FileStream fsKey = new FileStream(key_filename, FileMode.Open, FileAccess.Read); // Ein-Ausgabestrom für den Schlüssel
 
             int index, byte_inpt, byte_key, byte_out, key_max = (int)fsKey.Length;
+            if (key_max < output_len)
+            {
+                fsKey.Dispose();
+                throw new Exception("Schlüssel-Datei ist zu kurz!");
+            }
             for (index = 0; index < output_len; index++)
             {
                 byte_inpt = input[index];
@@ -138,6 +142,11 @@ namespace TCrypt
             FileStream fsKey = new FileStream(key_filename, FileMode.Open, FileAccess.Read); // Ein-Ausgabestrom für den Schlüssel
 
             int index, byte_inpt, byte_key, byte_out, key_max = (int)fsKey.Length;
+            if (key_max < output_len)
+            {
+                fsKey.Dispose();
+                throw new Exception("Schlüssel-Datei ist zu kurz!");
+            }
             for (index = 0; index < output_len; index++)
             {
                 byte_inpt = input[index];
@@ -364,7 +373,7 @@ namespace TCrypt
             byte[] data = new byte[length];
             RandomNumberGenerator rng = new RNGCryptoServiceProvider();
             rng.GetBytes(data);
-            FileStream fs = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
             fs.Write(data, 0, length);
 
             fs.Close();

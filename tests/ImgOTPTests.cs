@@ -43,6 +43,11 @@ namespace TCrypt.Tests
 
             Assert.Equal(new byte[] { 10, 0, 44, 0 }, data);
             Assert.Equal(input, ImgOTP.Decrypt(Pfad("k.key"), data));
+
+            // Schlüssel kürzer als die Eingabe
+            byte[] lang = { 1, 2, 3, 4, 5 };
+            Assert.Equal("Schlüssel-Datei ist zu kurz!", Assert.Throws<Exception>(() => ImgOTP.Encrypt(Pfad("k.key"), lang)).Message);
+            Assert.Equal("Schlüssel-Datei ist zu kurz!", Assert.Throws<Exception>(() => ImgOTP.Decrypt(Pfad("k.key"), lang)).Message);
         }
 
         [Fact]
