@@ -25,9 +25,8 @@ namespace TCrypt
         public static void EncryptToImg(Bitmap bmp, String key_filename, byte[] input, String output_img_file)
         {
             byte[] data = Encrypt(key_filename, input);
-            int i = data.Length;
-            byte[] length = BitConverter.GetBytes(i);
-            byte[] b = new byte[i + 4];
+            byte[] length = BitConverter.GetBytes(data.Length);
+            byte[] b = new byte[data.Length + 4];
             Array.Copy(length, 0, b, 0, 4);
             Array.Copy(data, 0, b, 4, data.Length);
             using (Bitmap outImg = WriteBytesToImg(bmp, b))
