@@ -30,7 +30,7 @@ namespace TCrypt
             Array.Copy(length, 0, b, 0, 4);
             Array.Copy(data, 0, b, 4, data.Length);
             using (Bitmap outImg = WriteBytesToImg(bmp, b))
-                outImg.Save(output_img_file, System.Drawing.Imaging.ImageFormat.Png);
+                outImg.Save(output_img_file, ImageFormat.Png);
 
         }
 
@@ -169,7 +169,7 @@ namespace TCrypt
         /// <returns>der ausgelesene Teil einer Datei</returns>
         private static byte[] ReadBytesFromImg(Bitmap bmp, int offset, int length)
         {
-            if (bmp.PixelFormat != System.Drawing.Imaging.PixelFormat.Format24bppRgb)
+            if (bmp.PixelFormat != PixelFormat.Format24bppRgb)
                 throw new Exception("ungültiges Pixelformat!");
 
             byte[] b = new byte[length]; // die zu entschlüsselnden Bytes
